@@ -79,7 +79,7 @@ namespace RagdollThirdPerson
                     IsSpectating = AccessTools.Field(camType, "isSpectating");
                 }
 
-                _harmony = new Harmony("com.ragdollthirdperson.camera");
+                _harmony = new Harmony(PluginInfo.PLUGIN_GUID);
                 _harmony.PatchAll(typeof(Plugin).Assembly);
                 Log.LogInfo("RagdollThirdPerson v" + PluginInfo.PLUGIN_VERSION + " loaded.");
             }
