@@ -42,10 +42,6 @@ namespace RagdollThirdPerson
 
         private Harmony _harmony;
 
-        public Plugin()
-        {
-        }
-
         private void Awake()
         {
             Log = Logger;
