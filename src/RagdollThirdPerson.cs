@@ -127,7 +127,7 @@ namespace RagdollThirdPerson
                     object ctrlObj = Plugin.GetRagdollControl.Invoke(preData, null);
                     // The comparison is strict, so control exactly at the threshold counts as not
                     // ragdolled.
-                    if (ctrlObj is float && (float)ctrlObj < Plugin.ControlThreshold.Value) preRagdolled = true;
+                    if (ctrlObj is float control && control < Plugin.ControlThreshold.Value) preRagdolled = true;
                 }
                 if (!preRagdolled) return;
             }
@@ -138,7 +138,7 @@ namespace RagdollThirdPerson
                 {
                     object spec = Plugin.IsSpectating.GetValue(__instance);
                     // While spectating, the camera is left alone and the blend state is frozen.
-                    if (spec is bool && (bool)spec) return;
+                    if (spec is true) return;
                 }
 
                 object charObj = Plugin.LocalCharacter.GetValue(null);
@@ -151,20 +151,20 @@ namespace RagdollThirdPerson
                     object full = Plugin.FullyPassedOut.GetValue(data);
                     // Returns before the blend changes, so Blend and Recovering stay as they are
                     // while fully passed out.
-                    if (full is bool && (bool)full) return;
+                    if (full is true) return;
                 }
 
                 bool ragdolled = false;
                 if (Plugin.GetRagdollControl != null)
                 {
                     object ctrlObj = Plugin.GetRagdollControl.Invoke(data, null);
-                    if (ctrlObj is float && (float)ctrlObj < Plugin.ControlThreshold.Value) ragdolled = true;
+                    if (ctrlObj is float control && control < Plugin.ControlThreshold.Value) ragdolled = true;
                 }
                 // A passed-out flag also counts as ragdolled on frames that reach this point.
                 if (!ragdolled && Plugin.PassedOut != null)
                 {
                     object passedObj = Plugin.PassedOut.GetValue(data);
-                    if (passedObj is bool && (bool)passedObj) ragdolled = true;
+                    if (passedObj is true) ragdolled = true;
                 }
 
                 Transform camTransform = ((Component)__instance).transform;
@@ -181,9 +181,8 @@ namespace RagdollThirdPerson
                 if (Plugin.LookDirection != null)
                 {
                     object ld = Plugin.LookDirection.GetValue(data);
-                    if (ld is Vector3)
+                    if (ld is Vector3 v)
                     {
-                        Vector3 v = (Vector3)ld;
                         // A near-zero look direction cannot be normalized usefully, so the
                         // camera's own forward is kept.
                         if (v.sqrMagnitude > 0.0001f) facing = v.normalized;
